@@ -38,7 +38,7 @@ namespace Drarazo.Core.Network
         {
             get
             {
-                if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("企业机器码仅支持 Windows。");
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) throw new PlatformNotSupportedException("企业机器码仅支持 Windows。");
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography"))
                 {
                     string guid = key == null ? null : key.GetValue("MachineGuid") as string;

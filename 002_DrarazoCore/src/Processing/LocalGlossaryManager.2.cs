@@ -192,7 +192,7 @@ namespace Drarazo.Core.Processing
             {
                 // 1. 优先尝试精确多维匹配
                 string key = BuildKey(sLang, tLang, cleanDomain, cleanSource);
-                var entry = _entries.GetValueOrDefault<string, LocalGlossaryEntry>(key);
+                _entries.TryGetValue(key, out var entry);
                 if (entry != null && entry.IsEnabled)
                 {
                     // The hit count and timestamp change in memory only and reach disk with the
@@ -220,7 +220,7 @@ namespace Drarazo.Core.Processing
                 if (cleanDomain != "general")
                 {
                     string generalKey = BuildKey(sLang, tLang, "general", cleanSource);
-                    var generalEntry = _entries.GetValueOrDefault<string, LocalGlossaryEntry>(generalKey);
+                    _entries.TryGetValue(generalKey, out var generalEntry);
                     if (generalEntry != null && generalEntry.IsEnabled)
                     {
                         generalEntry.HitCount++;
