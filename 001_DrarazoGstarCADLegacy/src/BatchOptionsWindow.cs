@@ -90,7 +90,7 @@ namespace Drarazo.GstarCAD.Legacy
             panel.Children.Add(buttons);
 
             Content = panel;
-            BrandWindowStyle.Apply(this, showCloseButton: true);
+            BrandWindowStyle.Apply(this, addHeader: true);
         }
     }
 }

@@ -204,7 +204,7 @@ namespace Drarazo.GstarCAD.Legacy
 
             pan.Children.Add(pnlBtns);
             Content = pan;
-            BrandWindowStyle.Apply(this, allowMaximize: true);
+            BrandWindowStyle.Apply(this, addHeader: true);
         }
 
         private static TextBlock CreateLabel(string text)

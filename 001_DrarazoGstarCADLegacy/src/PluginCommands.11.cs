@@ -15,7 +15,6 @@ using Drarazo.Core.Processing;
 using Point3d = Gssoft.Gscad.Geometry.Point3d;
 using Vector3d = Gssoft.Gscad.Geometry.Vector3d;
 using System.Threading.Tasks;
-using Drarazo.Core.Diagnostics;
 
 namespace Drarazo.GstarCAD.Legacy
 {

@@ -217,7 +217,7 @@ public partial class PluginCommands
                     var results0 = plans.Where(p => p.OpenFailed).Select(p => new BatchFileResult { FileName = p.RelativePath, Status = "失败", ErrorCode = "prescan_open_failed" }).ToList();
                     foreach (var rr0 in results0) AppendBatchCsvRow(csvPath0, rr0);
                     // This report is complete at once, so it is written as the final result set.
-                    WriteBatchJson(jsonPath0, folder, batStamp0, options, results0, replaceComplete: true);
+                    WriteBatchJson(jsonPath0, folder, batStamp0, options, results0, finished: true);
                     BWrite(ed, "\n[墨鼠CAD-批量] 打不开的图纸已记录，可在排除原因后重试：" + jsonPath0 + "\n");
                 }
                 catch (System.Exception rwex)
@@ -327,7 +327,7 @@ public partial class PluginCommands
             }
             // The JSON is written before the first drawing is opened, so an interrupted run still
             // leaves a record of every file.
-            WriteBatchJson(jsonPath, folder, batStamp, options, results, replaceComplete: false);
+            WriteBatchJson(jsonPath, folder, batStamp, options, results, finished: false);
 
             bool cancelled = false;
             int okCount = 0, totalPointsSum = 0;
@@ -385,14 +385,14 @@ public partial class PluginCommands
                         e.journal_cleanup = "not_applicable";
                         e.job_id = null;
                     });
-                    WriteBatchJson(jsonPath, folder, batStamp, options, results, replaceComplete: false);
+                    WriteBatchJson(jsonPath, folder, batStamp, options, results, finished: false);
                     var living = results[resultIndex];
                     // Each evidence step is written to the JSON at once. A write failure is
                     // wrapped so it can be told apart from an ordinary drawing failure.
                     Action<Action<BatchRetryEvidence>> advanceEvidence = mutator =>
                     {
                         living.RetryEvidence = BatchPathPolicy.AdvanceEvidence(living.RetryEvidence, mutator);
-                        try { WriteBatchJson(jsonPath, folder, batStamp, options, results, replaceComplete: false); }
+                        try { WriteBatchJson(jsonPath, folder, batStamp, options, results, finished: false); }
                         catch (System.Exception ex) { throw new BatchEvidenceWriteException(ex); }
                     };
                     BatchFileResult r;
@@ -434,7 +434,7 @@ public partial class PluginCommands
                     // The final result replaces the pending row in place, so the JSON keeps one
                     // entry per drawing.
                     results[resultIndex] = r;
-                    WriteBatchJson(jsonPath, folder, batStamp, options, results, replaceComplete: false);
+                    WriteBatchJson(jsonPath, folder, batStamp, options, results, finished: false);
                     AppendBatchCsvRow(csvPath, r);
                     doneCount++;
                     if (_batchProgress != null) _batchProgress.Update(p.FileName, r.Status ?? "本张处理结束", doneCount);
@@ -488,7 +488,7 @@ public partial class PluginCommands
             }
 
             // 用完整结果集一次性替换逐张 JSON（取消尾项也在其中，避免半套旧结果）
-            WriteBatchJson(jsonPath, folder, batStamp, options, results, replaceComplete: !cancelled);
+            WriteBatchJson(jsonPath, folder, batStamp, options, results, finished: !cancelled);
             WriteBatchTxt(txtPath, folder, batStamp, options, results, totalPointsSum);
 
             // 6) 报告

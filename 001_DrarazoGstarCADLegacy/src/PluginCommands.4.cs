@@ -12,12 +12,8 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 
-using Drarazo.Core.Billing;
 using Drarazo.Core.Network;
 using Drarazo.Core.Processing;
-using Drarazo.Core.Resources;
-using Drarazo.Core.Rendering;
-using Drarazo.Core.Version;
 using Drarazo.Core.Models.Contracts;
 using DialogResult = Gssoft.Gscad.Windows.DialogResult;
 
@@ -285,7 +281,7 @@ namespace Drarazo.GstarCAD.Legacy
                         // The lookup uses the format-protected text when present, matching what
                         // would be sent to the cloud.
                         var probe = !string.IsNullOrEmpty(unit.ProtectedText) ? unit.ProtectedText : unit.SourceText;
-                        if (glossary.TryLookup(probe, options.SourceLang, options.TargetLang, options.Domain, ref hit))
+                        if (glossary.TryLookup(probe, options.SourceLang, options.TargetLang, options.Domain, out hit))
                             localTranslations[unit.UnitId] = hit;
                         else apiBatch.Add(unit);
                     }
@@ -383,10 +379,10 @@ namespace Drarazo.GstarCAD.Legacy
                     plan = ContractWritebackPlanBuilder.BuildPlan(
                         clusters,
                         drawingId: drawingId,
-                        targetLanguage: null,
-                        bilingualMode: bilingualMode,
-                        insertPosition: options.Position.ToString(),
-                        downOffsetRatio: options.DownOffsetRatio > 0 ? options.DownOffsetRatio : 1.0);
+                        planId: null,
+                        bilingualAppend: bilingualMode,
+                        bilingualPosition: options.Position.ToString(),
+                        offsetRatio: options.DownOffsetRatio > 0 ? options.DownOffsetRatio : 1.0);
                     StampTargetColor(plan, options.ColorIndex);
                 }
                 catch (Exception planEx)
@@ -419,7 +415,7 @@ namespace Drarazo.GstarCAD.Legacy
                 if (_batchProgress != null) _batchProgress.Phase("正在写回译文");
                 // Objects on locked layers are skipped and counted rather than failing the
                 // drawing.
-                var execResult = ContractWritebackExecutor.Execute(db, plan, skipLockedLayer: true);
+                var execResult = ContractWritebackExecutor.Execute(db, plan);
                 if (!execResult.Success)
                 {
                     var cancelNote = ApplyCancelEvidence(this.job, execResult.ErrorMessage, persistEvidence);
@@ -504,7 +500,7 @@ namespace Drarazo.GstarCAD.Legacy
                             // original.
                             var tempPath = path + ".drarazo-staging-" + Guid.NewGuid().ToString("N") + ".dwg";
                             var saveError = string.Empty;
-                            var saveOk = TrySaveDrawing(db, tempPath, out saveError, allowReadOnly: true);
+                            var saveOk = TrySaveDrawing(db, tempPath, out saveError);
                             if (saveOk)
                             {
                                 // CloseInput(true) loads the whole drawing and releases the source
@@ -543,7 +539,7 @@ namespace Drarazo.GstarCAD.Legacy
 
                             var stagedPath = Path.Combine(outDir, ".drarazo-staging-" + Guid.NewGuid().ToString("N") + ".dwg");
                             var saveError = string.Empty;
-                            if (!TrySaveDrawing(db, stagedPath, out saveError, allowReadOnly: true))
+                            if (!TrySaveDrawing(db, stagedPath, out saveError))
                                 throw new InvalidOperationException(saveError + "；暂存路径：" + stagedPath);
                             // The output directory is checked again right before the commit, since
                             // the staged save runs between the two checks.

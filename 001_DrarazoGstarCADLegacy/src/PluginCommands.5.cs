@@ -13,9 +13,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Drarazo.Core.Chrome;
 using Drarazo.Core.Network;
-using Drarazo.Core.Planning;
 using Drarazo.Core.Processing;
 
 namespace Drarazo.GstarCAD.Legacy

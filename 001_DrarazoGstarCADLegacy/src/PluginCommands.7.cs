@@ -10,7 +10,6 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.GraphicsInterface;
 using Gssoft.Gscad.Runtime;
 using Gssoft.Gscad.Geometry;
-using Drarazo.Core.Font;
 namespace Drarazo.GstarCAD.Legacy
 {
     public partial class PluginCommands

@@ -7,12 +7,10 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Security.Cryptography;
-using Drarazo.Core.Security;
 using Drarazo.Core.Processing;
 using Drarazo.Core.Network;
 using Drarazo.Core.Models;
 using Drarazo.Core.Models.Contracts;
-using Drarazo.Core.Writers;
 
 namespace Drarazo.GstarCAD.Legacy
 {

@@ -18,16 +18,8 @@ using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.GraphicsInterface;
 using Gssoft.Gscad.Internal;
 using Gssoft.Gscad.Runtime;
-using Drarazo.Core.Batch;
-using Drarazo.Core.Configuration;
 using Drarazo.Core.Models.Contracts;
 using Drarazo.Core.Network;
-using Drarazo.Core.Translation.FixedPoint;
-using Drarazo.Core.Translation.Workflow;
-using Drarazo.Core.Workflow;
-using Drarazo.GstarCAD.Legacy.Core;
-using Drarazo.GstarCAD.Legacy.Dictionary;
-using Drarazo.GstarCAD.Legacy.UI;
 
 namespace Drarazo.GstarCAD.Legacy
 {
@@ -41,9 +33,6 @@ namespace Drarazo.GstarCAD.Legacy
         private static DateTime _startupUpdateNotBeforeUtc = DateTime.UtcNow;
         private static Task<ClientReleaseInfo> _manualUpdateTask;
         private static DateTime _manualUpdateStartedUtc = DateTime.MinValue;
-
-        [DllImport("kernel32.dll")]
-        private static extern uint GetACP();
 
         /// <summary>
         /// A null unit or locator still gives a full row: empty ids, "MissingUnit", and -1 for

@@ -4,7 +4,7 @@ using Drarazo.Core.Models;
 using Drarazo.Core.Models.Contracts;
 using GdbObjectId = Gssoft.Gscad.DatabaseServices.ObjectId;
 
-namespace Drarazo.GstarCAD.Legacy
+namespace Drarazo.Core.Models
 {
     /// <summary>
     /// Mutable totals and extracted data for one scan. All collections start empty, never null.

@@ -12,7 +12,7 @@ namespace TorbeVel.Pdf
             // normally.
             try
             {
-                var doc = Core.Application.DocumentManager.MdiActiveDocument;
+                var doc = Application.DocumentManager.MdiActiveDocument;
                 // With no active drawing, doc is null and the banner is skipped.
                 var editor = doc?.Editor;
                 

@@ -893,7 +893,7 @@ namespace TorbeVel.Pdf
         {
             if (JobItems.Count == 0)
             {
-                Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("请先点击【添加PDF图纸】选择至少一个PDF文件！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("请先点击【添加PDF图纸】选择至少一个PDF文件！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -901,7 +901,7 @@ namespace TorbeVel.Pdf
             // unknown total.
             if (JobItems.Exists(x => x.TotalPages == -2))
             {
-                Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("正在后台解析图纸页数，请稍候片刻再执行导入！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("正在后台解析图纸页数，请稍候片刻再执行导入！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -912,7 +912,7 @@ namespace TorbeVel.Pdf
             {
                 if (!double.TryParse(txtSpacing.Text.Trim(), out val))
                 {
-                    Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("请输入有效的图纸间距数值（如 50、100）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("请输入有效的图纸间距数值（如 50、100）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     txtSpacing.Focus();
                     return;
                 }
@@ -921,7 +921,7 @@ namespace TorbeVel.Pdf
             // contrast, must be strictly positive.
             if (!IsValidPositiveOrZeroFinite(val))
             {
-                Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("请输入有效的图纸间距数值（不能为负数或非有限数值）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("请输入有效的图纸间距数值（不能为负数或非有限数值）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 txtSpacing.Focus();
                 return;
             }
@@ -964,14 +964,14 @@ namespace TorbeVel.Pdf
                         }
                         else
                         {
-                            Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("输入的比例计算结果超出有效数值范围！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("输入的比例计算结果超出有效数值范围！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             txtScale.Focus();
                             return;
                         }
                     }
                     else
                     {
-                        Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("请输入有效的比例格式（如 1:100 或 1/50）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("请输入有效的比例格式（如 1:100 或 1/50）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         txtScale.Focus();
                         return;
                     }
@@ -990,7 +990,7 @@ namespace TorbeVel.Pdf
                 }
                 else
                 {
-                    Drarazo.ZWCAD.Legacy.BrandMessageBox.Show("请输入有效的缩放比例数值（如 1.0、25.4 或 1:100）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Drarazo.GstarCAD.Legacy.BrandMessageBox.Show("请输入有效的缩放比例数值（如 1.0、25.4 或 1:100）！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     txtScale.Focus();
                     return;
                 }
@@ -1012,7 +1012,7 @@ namespace TorbeVel.Pdf
                     string err;
                     if (!TryParsePageRange(rawInput, item.TotalPages, out cs, out ce, out err))
                     {
-                        Drarazo.ZWCAD.Legacy.BrandMessageBox.Show(string.Format("文件【{0}】的页码设置无效：\n{1}", item.FileName, err), "页码设置错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        Drarazo.GstarCAD.Legacy.BrandMessageBox.Show(string.Format("文件【{0}】的页码设置无效：\n{1}", item.FileName, err), "页码设置错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         txtPageRange.Focus();
                         txtPageRange.SelectAll();
                         return;
@@ -1029,7 +1029,7 @@ namespace TorbeVel.Pdf
                     // imported through a custom range.
                     if (item.TotalPages <= 0)
                     {
-                        Drarazo.ZWCAD.Legacy.BrandMessageBox.Show(string.Format("文件【{0}】总页数未能自动识别，无法按【全部页面】自动导入。\n请勾选【指定页码】并手动输入要导入的页码区间（如 1 或 1-3）。", item.FileName), "无法自动识别总页数", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        Drarazo.GstarCAD.Legacy.BrandMessageBox.Show(string.Format("文件【{0}】总页数未能自动识别，无法按【全部页面】自动导入。\n请勾选【指定页码】并手动输入要导入的页码区间（如 1 或 1-3）。", item.FileName), "无法自动识别总页数", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
                     }
                     item.StartPage = 1;
