@@ -7,6 +7,7 @@ using System.Diagnostics;
 using Application = Gssoft.Gscad.ApplicationServices.Core.Application;
 using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Runtime;
+using Exception = System.Exception;
 
 namespace Drarazo.GstarCAD.Legacy
 {

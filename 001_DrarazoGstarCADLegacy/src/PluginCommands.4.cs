@@ -16,6 +16,7 @@ using Drarazo.Core.Network;
 using Drarazo.Core.Processing;
 using Drarazo.Core.Models.Contracts;
 using DialogResult = Gssoft.Gscad.Windows.DialogResult;
+using Exception = System.Exception;
 
 namespace Drarazo.GstarCAD.Legacy
 {
@@ -107,6 +108,7 @@ namespace Drarazo.GstarCAD.Legacy
             try
             {
                 var drawingId = CadDrawingIdentity.ResolveDrawingId(db, null);
+                batchOptions = options; batchDrawingId = drawingId; batchEvidence = persistEvidence;
                 if (string.IsNullOrWhiteSpace(drawingId))
                 {
                     detail.ErrorCode = "no_drawing_id";

@@ -3,6 +3,8 @@ using Gssoft.Gscad.EditorInput;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 using Gssoft.Gscad.DatabaseServices;
+using Gssoft.Gscad.ApplicationServices;
+using Exception = System.Exception;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -231,7 +233,7 @@ namespace Drarazo.GstarCAD.Legacy
         /// A failure to read the token is swallowed, and the client is returned without AuthToken
         /// set.
         /// </summary>
-        private static DrarazoApiClient CreateApiClient()
+        internal static DrarazoApiClient CreateApiClient()
         {
             var client = new DrarazoApiClient();
             client.CadVersion = HostPlatform.VersionName;

@@ -5,6 +5,7 @@ using System.IO;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
+using Exception = System.Exception;
 using Drarazo.Core.Models.Tianzheng;
 
 namespace Drarazo.GstarCAD.Legacy.Tianzheng;

@@ -784,6 +784,17 @@ namespace Drarazo.Core.Network
             return job;
         }
 
+        /// <summary>交互/排队任务未写回时上报结果（api_rejected / user_cancelled），服务端据此释放预留积分。</summary>
+        public async Task<JobResponseData> ReportTranslationScopeOutcomeAsync(string jobId, string reservationId, string outcome)
+        {
+            if (string.IsNullOrEmpty(jobId)) throw new ArgumentNullException("jobId");
+            if (jobId.StartsWith("enterprise-", StringComparison.Ordinal)) return CompleteEnterpriseJob(jobId, "cancelled");
+            var job = await PostAsync<JobResponseData>(string.Format("/v1/translation-jobs/{0}/scope-outcome", jobId),
+                new { reservation_id = reservationId, outcome = outcome });
+            if (RecoveryManager != null && job != null) RecoveryManager.UpdateStatus(jobId, job.status);
+            return job;
+        }
+
         private async Task<T> GetAsync<T>(string relativePath)
         {
             var url = BaseUrl + relativePath;
@@ -1048,6 +1059,8 @@ namespace Drarazo.Core.Network
             catch (DrarazoApiException ex) { if ((ex.ErrorCode=="NETWORK_ERROR" || ex.ErrorCode=="NETWORK_TIMEOUT") && local!=null && settings.AuthorizationServer==BaseUrl.TrimEnd('/')) { _lastOnlineGrant=settings.SignedAuthorization; _enterpriseNextCheck=DateTime.UtcNow.AddMinutes(1); RecordEnterpriseTime(settings); return LeaseFromGrant(local); } settings.SignedAuthorization=null; _lastOnlineGrant=null; if (EnterpriseConfiguration==null) settings.Save(); throw; }
             catch { settings.SignedAuthorization=null; _lastOnlineGrant=null; if (EnterpriseConfiguration==null) settings.Save(); throw; }
         }
+        /// <summary>按当前企业设置取得（或续期）授权租约。</summary>
+        public async Task<EnterpriseLease> AcquireEnterpriseLeaseAsync() { return await CheckEnterpriseAsync(GetEnterpriseSettings()); }
         private async Task<EnterpriseLease> PostEnterpriseAuthorizationAsync(object body)
         {
             try {

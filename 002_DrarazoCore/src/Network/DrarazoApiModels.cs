@@ -352,6 +352,7 @@ namespace Drarazo.Core.Network
         public int billable_chars { get; set; }
         public int standard_points { get; set; }
         public string settlement_version { get; set; }
+        public string reservation_id { get; set; }
         public List<TranslatedItemData> items { get; set; }
     }
 
