@@ -94,7 +94,7 @@ namespace Drarazo.Core.Processing
                 return new ContractMergeDecisionResult(ShouldMergeDecision.Separate, 1.0, "unit_null");
             }
 
-            if (upper.UnitType != TranslationUnitType.SingleText || lower.UnitType != TranslationUnitType.SingleText)
+            if (!IsLineUnit(upper) || !IsLineUnit(lower))
             {
                 return new ContractMergeDecisionResult(ShouldMergeDecision.Separate, 1.0, "incompatible_unit_type");
             }
@@ -591,6 +591,10 @@ namespace Drarazo.Core.Processing
 
             return false;
         }
+
+        // Single texts and the rows JoinRowWords joined ("U_JOIN_") are the lines a paragraph is built from.
+        private static bool IsLineUnit(TranslationUnit u) => u.UnitType == TranslationUnitType.SingleText
+            || (u.UnitType == TranslationUnitType.GroupedText && u.UnitId != null && u.UnitId.StartsWith("U_JOIN_", StringComparison.Ordinal));
 
         private static bool MergeGeometryIncomplete(TranslationUnit unit)
         {
