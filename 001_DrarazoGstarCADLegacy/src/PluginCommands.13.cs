@@ -219,7 +219,7 @@ namespace Drarazo.GstarCAD.Legacy
                 // A unit is written only when the plan is both valid and executable. Otherwise it
                 // is skipped silently and not counted in SkippedCount.
                 if (!vr.IsValid || !vr.CanExecute) continue;
-                var execResult = Drarazo.Core.Processing.Contracts.Writeback.ContractWritebackExecutor.Execute(db, plan, allowSharedDynamic);
+                var execResult = ContractWritebackExecutor.Execute(db, plan, allowSharedDynamic);
                 // A failed execution stops the loop. Its applied, backed-up and skipped counts are
                 // not added, but its warnings are. The total keeps everything gathered from
                 // earlier units.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Drarazo.Core.Models;
 using Drarazo.Core.Models.Contracts;
+using Drarazo.GstarCAD.Legacy;
 using GdbObjectId = Gssoft.Gscad.DatabaseServices.ObjectId;
 
 namespace Drarazo.Core.Models

@@ -38,7 +38,7 @@ namespace Drarazo.Core.Tests
                 case "indented": lower.Transform.PositionX = 5; break;
                 case "leftShifted": lower.Transform.PositionX = -5; break;
                 case "farLeft": lower.Transform.PositionX = -10; break;
-                case "ruledOff": options.RulingLines = new List<RulingLine> { new RulingLine { X1 = -5, Y1 = 8.25, X2 = 60, Y2 = 8.25 } }; break;
+                case "ruledOff": options.RulingLines = new List<RulingLine> { new RulingLine(-5, 8.25, 60, 8.25) }; break;
                 case "listItem": lower.SourceText = "2. Check the valves"; break;
                 case "tableRow": units.Add(Units.Text("U3", "Quantity total", 50, 10, handle: "A3")); break;
                 case "rotated": lower.Transform.RotationDeg = 5; break;
@@ -90,7 +90,7 @@ namespace Drarazo.Core.Tests
             var left = Units.Text("W1", "Rated", 0, 10, handle: "H1");
             var right = Units.Text("W2", scenario == "shortCode" ? "A1" : "voltage", 8, 10, handle: "H2");
             var options = new ContractMergeOptions();
-            if (scenario == "columnLine") options.RulingLines = new List<RulingLine> { new RulingLine { X1 = 7, Y1 = 8, X2 = 7, Y2 = 14 } };
+            if (scenario == "columnLine") options.RulingLines = new List<RulingLine> { new RulingLine(7, 8, 7, 14) };
             if (scenario == "wideGap") right.Transform.PositionX = right.BoundingBox.MinX = 12;
 
             var result = ContractMergeGraphBuilder.JoinRowWords(new[] { left, right }, options);

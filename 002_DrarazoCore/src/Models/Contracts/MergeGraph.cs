@@ -37,6 +37,8 @@ public class MergeGroup
 /// <summary>表格线框等分隔线段；OwnerHandle 为空时对所有单元生效。</summary>
 public class RulingLine
 {
+    public RulingLine(double x1, double y1, double x2, double y2) { X1 = x1; Y1 = y1; X2 = x2; Y2 = y2; }
+
     public double X1 { get; set; }
     public double Y1 { get; set; }
     public double X2 { get; set; }

@@ -1,0 +1,138 @@
+// Example host: stands in for the CAD program's part. It opens a drawing from the stand-in's text
+// form, loads the plug-in, calls each Initialize(), then reads command names from standard input as
+// the CAD command line does and runs the matching [CommandMethod] or [LispFunction]. The rest of the
+// input answers the commands' prompts. LIST prints the drawing's entities; SAVE path writes them.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Gssoft.Gscad.ApplicationServices;
+using Gssoft.Gscad.DatabaseServices;
+using Gssoft.Gscad.EditorInput;
+using Gssoft.Gscad.Runtime;
+using CadApp = Gssoft.Gscad.ApplicationServices.Core.Application;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        string here = AppDomain.CurrentDomain.BaseDirectory;
+        string drawing = args.Length > 0 ? args[0] : Path.Combine(here, "sample-drawing.txt");
+        string plugin = args.Length > 1 ? args[1] : Path.Combine(here, "Drarazo.GstarCAD.Legacy.dll");
+
+        var db = new Database(false, true);
+        db.ReadDwgFile(drawing, FileOpenMode.OpenForReadAndReadShare, false, null);
+        var doc = new Document(db, drawing);
+        CadApp.DocumentManager.MdiActiveDocument = doc;
+
+        Assembly asm = Assembly.LoadFrom(plugin);
+        var commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
+        var lisp = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
+        // WPF windows cannot load under Mono; the host looks at every type that does.
+        Type[] types;
+        try { types = asm.GetTypes(); }
+        catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+        foreach (Type t in types)
+        {
+            foreach (MethodInfo m in t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
+            {
+                try
+                {
+                    foreach (var c in m.GetCustomAttributes<CommandMethodAttribute>()) commands[c.GlobalName] = m;
+                    foreach (var l in m.GetCustomAttributes<LispFunctionAttribute>()) lisp[l.GlobalName] = m;
+                }
+                catch (FileNotFoundException) { } // a method whose signature names a WPF type
+            }
+        }
+        foreach (Type t in types)
+        {
+            bool app;
+            try { app = typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract; }
+            catch (TypeLoadException) { continue; } // a type whose fields are WPF types
+            if (app) ((IExtensionApplication)Activator.CreateInstance(t)).Initialize();
+        }
+        CadApp.RaiseIdle();
+
+        var instances = new Dictionary<Type, object>();
+        Console.Write("\nCommand: ");
+        string line;
+        while ((line = Editor.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0) { Console.Write("\nCommand: "); continue; }
+            if (Console.IsInputRedirected) Console.WriteLine(line);
+            try
+            {
+                if (line.Equals("LIST", StringComparison.OrdinalIgnoreCase)) List(db);
+                else if (line.StartsWith("SAVE ", StringComparison.OrdinalIgnoreCase)) db.SaveAs(line.Substring(5).Trim(), DwgVersion.Current);
+                else if (line.StartsWith("(")) RunLisp(doc, lisp, instances, line);
+                else if (commands.TryGetValue(line, out MethodInfo m))
+                    doc.ExecuteCommand(line.ToUpperInvariant(), () => m.Invoke(Target(m, instances), null));
+                else Console.WriteLine("Unknown command \"" + line + "\".");
+            }
+            catch (TargetInvocationException ex) { Console.WriteLine("\n" + ex.InnerException); }
+            catch (System.Exception ex) { Console.WriteLine("\n" + ex.Message); }
+            CadApp.RaiseIdle();
+            Console.Write("\nCommand: ");
+        }
+        Console.WriteLine();
+        return 0;
+    }
+
+    static object Target(MethodInfo m, Dictionary<Type, object> instances)
+    {
+        if (m.IsStatic) return null;
+        if (!instances.TryGetValue(m.DeclaringType, out object o))
+            instances[m.DeclaringType] = o = Activator.CreateInstance(m.DeclaringType);
+        return o;
+    }
+
+    static void List(Database db)
+    {
+        using (Transaction tr = db.TransactionManager.StartTransaction())
+        {
+            var space = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in space)
+                Console.WriteLine(id.Handle + "\t" + tr.GetObject(id, OpenMode.ForRead));
+            tr.Commit();
+        }
+    }
+
+    /// <summary>(NAME "text" 12 1.5): strings, integers and reals, as the LISP reader passes them.</summary>
+    static void RunLisp(Document doc, Dictionary<string, MethodInfo> lisp, Dictionary<Type, object> instances, string line)
+    {
+        var tokens = Regex.Matches(line.Trim('(', ')', ' '), "\"((?:[^\"\\\\]|\\\\.)*)\"|\\S+").Cast<Match>().ToList();
+        if (tokens.Count == 0 || !lisp.TryGetValue(tokens[0].Value, out MethodInfo m))
+        {
+            Console.WriteLine("; error: no function definition: " + (tokens.Count > 0 ? tokens[0].Value : ""));
+            return;
+        }
+        var args = new ResultBuffer();
+        foreach (Match t in tokens.Skip(1))
+        {
+            if (t.Groups[1].Success) args.Add(new TypedValue((int)LispDataType.Text, Regex.Unescape(t.Groups[1].Value)));
+            else if (short.TryParse(t.Value, out short i)) args.Add(new TypedValue((int)LispDataType.Int16, i));
+            else args.Add(new TypedValue((int)LispDataType.Real, double.Parse(t.Value, CultureInfo.InvariantCulture)));
+        }
+        bool failed = true;
+        try
+        {
+            object result = m.Invoke(Target(m, instances), new object[] { args });
+            failed = false;
+            Console.WriteLine(Format(result));
+        }
+        finally { doc.EndLisp(failed); }
+    }
+
+    static string Format(object value)
+    {
+        if (value == null) return "nil";
+        if (value is ResultBuffer rb) return "(" + string.Join(" ", rb.AsArray().Select(v => Format(v.Value))) + ")";
+        if (value is string s) return "\"" + s + "\"";
+        if (value is bool b) return b ? "T" : "nil";
+        return Convert.ToString(value, CultureInfo.InvariantCulture);
+    }
+}
