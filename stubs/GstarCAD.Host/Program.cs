@@ -107,7 +107,7 @@ static class Program
         var tokens = Regex.Matches(line.Trim('(', ')', ' '), "\"((?:[^\"\\\\]|\\\\.)*)\"|\\S+").Cast<Match>().ToList();
         if (tokens.Count == 0 || !lisp.TryGetValue(tokens[0].Value, out MethodInfo m))
         {
-            Console.WriteLine("; error: no function definition: " + (tokens.Count > 0 ? tokens[0].Value : ""));
+            Console.WriteLine("; not evaluated: the example host runs only the plug-in's LISP functions");
             return;
         }
         var args = new ResultBuffer();
