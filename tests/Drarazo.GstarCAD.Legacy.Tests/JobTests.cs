@@ -46,7 +46,7 @@ namespace Drarazo.GstarCAD.Legacy.Tests
             "TABLE 0 100 0 2 2", "CELL 0 0 Room", "CELL 0 1 Area", "CELL 1 0 Kitchen", "CELL 1 1 12",
         };
 
-        string Run(string command, params string[] answers)
+        internal static string Run(string command, params string[] answers)
         {
             MethodInfo method = typeof(PluginCommands).GetMethods().Single(m => Names(m).Contains(command));
             TextReader oldIn = Console.In;
