@@ -2,6 +2,7 @@
 // form, loads the plug-in, calls each Initialize(), then reads command names from standard input as
 // the CAD command line does and runs the matching [CommandMethod] or [LispFunction]. The rest of the
 // input answers the commands' prompts. LIST prints the drawing's entities; SAVE path writes them.
+// PDFIMPORT stands in for the host's own PDF import (see PdfImport).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,9 +10,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Gssoft.Gscad.ApplicationServices;
 using Gssoft.Gscad.DatabaseServices;
 using Gssoft.Gscad.EditorInput;
+using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.Runtime;
 using CadApp = Gssoft.Gscad.ApplicationServices.Core.Application;
 
@@ -59,7 +62,7 @@ static class Program
         var instances = new Dictionary<Type, object>();
         Console.Write("\nCommand: ");
         string line;
-        while ((line = Editor.ReadLine()) != null)
+        while ((line = NextLine()) != null)
         {
             line = line.Trim();
             if (line.Length == 0) { Console.Write("\nCommand: "); continue; }
@@ -69,6 +72,7 @@ static class Program
                 if (line.Equals("LIST", StringComparison.OrdinalIgnoreCase)) List(db);
                 else if (line.StartsWith("SAVE ", StringComparison.OrdinalIgnoreCase)) db.SaveAs(line.Substring(5).Trim(), DwgVersion.Current);
                 else if (line.StartsWith("(")) RunLisp(doc, lisp, instances, line);
+                else if (line.TrimStart('-', '_', '.').Equals("PDFIMPORT", StringComparison.OrdinalIgnoreCase)) doc.ExecuteCommand("PDFIMPORT", () => PdfImport(db));
                 else if (commands.TryGetValue(line, out MethodInfo m))
                     doc.ExecuteCommand(line.ToUpperInvariant(), () => m.Invoke(Target(m, instances), null));
                 else Console.WriteLine("Unknown command \"" + line + "\".");
@@ -80,6 +84,42 @@ static class Program
         }
         Console.WriteLine();
         return 0;
+    }
+
+    static Task<string> _stdin;
+    static readonly bool Display = Environment.OSVersion.Platform == PlatformID.Win32NT || Environment.GetEnvironmentVariable("DISPLAY") != null;
+
+    /// <summary>
+    /// The command line waits as the CAD program's does: text queued by SendStringToExecute first; while standard
+    /// input has no line yet, the message loop runs (WinForms timers tick, when there is a display) and Idle is raised.
+    /// </summary>
+    static string NextLine()
+    {
+        while (!Editor.HasPending)
+        {
+            _stdin = _stdin ?? Task.Run(() => Console.In.ReadLine());
+            if (_stdin.Wait(50)) { string next = _stdin.Result; _stdin = null; return next; }
+            if (Display) System.Windows.Forms.Application.DoEvents();
+            CadApp.RaiseIdle();
+        }
+        return Editor.ReadLine();
+    }
+
+    /// <summary>
+    /// The host's own PDFIMPORT, not rebuilt. The plug-in sends it bare with FILEDIA 1: the real command opens its import
+    /// dialog, which DrarazoGstarPdfAssist fills in (file, page, scale). This one says so and adds one placeholder for
+    /// the imported page (its A3 diagonal, 420 x 297), so the plug-in has a page to lay out.
+    /// </summary>
+    static void PdfImport(Database db)
+    {
+        Console.WriteLine("PDFIMPORT (stand-in): file, page and scale come from the import dialog; placeholder page added.");
+        using (Transaction tr = db.TransactionManager.StartTransaction())
+        {
+            var page = new Line(new Point3d(0, 0, 0), new Point3d(420, 297, 0));
+            ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(page);
+            tr.AddNewlyCreatedDBObject(page, true);
+            tr.Commit();
+        }
     }
 
     static object Target(MethodInfo m, Dictionary<Type, object> instances)

@@ -111,6 +111,9 @@ namespace Gssoft.Gscad.EditorInput
         /// <summary>The next input line: queued text first, then standard input; null at the end of input.</summary>
         public static string ReadLine() => Pending.Count > 0 ? Pending.Dequeue() : Console.In.ReadLine();
 
+        /// <summary>For the host program: whether text queued by Document.SendStringToExecute waits to be read.</summary>
+        public static bool HasPending => Pending.Count > 0;
+
         string Ask(string prompt)
         {
             Console.Write(prompt);

@@ -114,8 +114,9 @@ namespace TorbeVel.Pdf
                 // Before layout the menu can report tiny sizes, and a rounded clip then would hide
                 // the items, so small sizes are skipped.
                 if (Width < 20 || Height < 20) return;
+                using (Graphics g = CreateGraphics())
                 using (GraphicsPath path = RoundedOutline(new RectangleF(0, 0, Width, Height),
-                    8 * DeviceDpi / 96f))
+                    8 * g.DpiX / 96f))
                 {
                     // The control does not free the Region it replaces, so the old one is disposed
                     // after the new one is assigned.
@@ -273,7 +274,7 @@ namespace TorbeVel.Pdf
             // applied.
             if (ClientSize.Width < RADIUS * 2 + 6 || ClientSize.Height < RADIUS * 2 + 6) return;
             using (GraphicsPath path = RoundedOutline(new RectangleF(0, 0, Width, Height),
-                12 * DeviceDpi / 96f))
+                12 * CurrentAutoScaleDimensions.Width / 96f))
             {
                 Region old = Region;
                 Region = new Region(path);
