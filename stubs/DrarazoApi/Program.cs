@@ -14,7 +14,7 @@ using Drarazo.Core.Processing;
 
 namespace DrarazoApi
 {
-    class Account { public string Id, Phone, Username, Password, ReferralCode; public int Balance, Frozen, Version; }
+    class Account { public string Id, Phone, Username, Password, ReferralCode; public int Balance, Frozen, Version; public List<ReferralInviteeData> Invitees = new List<ReferralInviteeData>(); }
     class Quote { public string Id, Owner, Lang; public bool Ocr, Used; public List<ApiItemPayload> Items; public QuoteEstimateResult Est; public DateTime Expires; }
     class Job { public string Id, Owner, Status, ReservationId, Lang; public List<ApiItemPayload> Items; public QuoteEstimateResult Est; public int Reserved, Committed; public CommitJobRequestPayload Receipt; }
     class Order { public string Id, Owner, PackageId, CreatedAt; public int AmountFen, Points; }
@@ -171,7 +171,12 @@ namespace DrarazoApi
             if (r.phone != null && ByPhone.ContainsKey(r.phone)) throw new ApiError(409, "PHONE_ALREADY_REGISTERED", "该手机号已注册，请直接登录。");
             if (string.IsNullOrEmpty(r.password)) throw new ApiError(400, "INVALID_PASSWORD", "密码不能为空。");
             UseSmsCode(r.phone, r.sms_code);
-            return AccountData(NewAccount(r.phone, r.username, r.password), true);
+            // A known referral code is recorded with the inviter; an invite gives no points here.
+            Account inviter = ByPhone.Values.FirstOrDefault(x => !string.IsNullOrEmpty(r.referral_code) && x.ReferralCode == r.referral_code);
+            Account a = NewAccount(r.phone, r.username, r.password);
+            if (inviter != null)
+                inviter.Invitees.Add(new ReferralInviteeData { masked_phone = r.phone.Length > 7 ? r.phone.Substring(0, 3) + "****" + r.phone.Substring(7) : r.phone, invited_at = DateTime.UtcNow.ToString("o"), points_awarded = 0 });
+            return AccountData(a, true, inviter != null);
         }
 
         static object SmsLogin(PhoneSmsLoginRequest r)
@@ -192,14 +197,14 @@ namespace DrarazoApi
             return AccountData(a, false);
         }
 
-        static object AccountData(Account a, bool isNew)
+        static object AccountData(Account a, bool isNew, bool referralApplied = false)
         {
             string token = NewId("tok");
             ByToken[token] = a;
             return new
             {
                 account_id = a.Id, phone = a.Phone, username = a.Username, referral_code = a.ReferralCode,
-                points = a.Balance - a.Frozen, referral_applied = false, is_new = isNew,
+                points = a.Balance - a.Frozen, referral_applied = referralApplied, is_new = isNew,
                 tokens = new { access_token = token, refresh_token = NewId("ref") }
             };
         }
@@ -212,7 +217,7 @@ namespace DrarazoApi
             return new
             {
                 account_id = a.Id, referral_code = a.ReferralCode, referral_url = "", current_points = a.Balance - a.Frozen,
-                invited_count = 0, max_invites = 0, reward_points_per_invite = 0, remaining_invites = 0, referrals = new object[0]
+                invited_count = a.Invitees.Count, max_invites = 0, reward_points_per_invite = 0, remaining_invites = 0, referrals = a.Invitees
             };
         }
 
