@@ -416,8 +416,8 @@ namespace Drarazo.GstarCAD.Legacy
                     Task.Run(() => this.AcquireLeaseAsync(enterprise, CancellationToken.None)).GetAwaiter().GetResult();
                 if (_batchProgress != null) _batchProgress.Phase("正在写回译文");
                 // Objects on locked layers are skipped and counted rather than failing the
-                // drawing.
-                var execResult = ContractWritebackExecutor.Execute(db, plan);
+                // drawing. Shared dynamic-block text is written: the batch's confirmation consented.
+                var execResult = ContractWritebackExecutor.Execute(db, plan, true);
                 if (!execResult.Success)
                 {
                     var cancelNote = ApplyCancelEvidence(this.job, execResult.ErrorMessage, persistEvidence);

@@ -276,6 +276,14 @@ namespace Drarazo.GstarCAD.Legacy
             return BatchPathPolicy.ReadRetryReport(folder, inputs, retry);
         }
 
+        [CommandMethod("MSCHECK")]
+        public void BroomCheck()
+        {
+            Document doc = Gssoft.Gscad.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null || doc.Editor == null) return;
+            BroomCheckCore(doc, doc.Editor);
+        }
+
         /// <summary>
         /// Two phases. First a read-only scan reports xrefs, missing fonts and empty text per file.
         /// Then, only after confirmation, files with empty text are reopened and cleaned.
@@ -685,6 +693,7 @@ namespace Drarazo.GstarCAD.Legacy
             }
         }
 
+        [CommandMethod("MSENTERPRISE")]
         public void ConfigureEnterprise()
         {
             try

@@ -516,7 +516,7 @@ namespace Drarazo.GstarCAD.Legacy
                     ContractTranslationDecisionEngine.Apply(unit, "auto");
                     if (unit.ShouldTranslate == ShouldTranslateDecision.Translate)
                     {
-                        unit.TranslatedText = !string.IsNullOrEmpty(unit.SourceText) ? unit.SourceText : "[PREVIEW]";
+                        unit.TranslatedText = !string.IsNullOrEmpty(unit.SourceText) ? "[PREVIEW] " + unit.SourceText : "[PREVIEW]";
                     }
                     else
                     {

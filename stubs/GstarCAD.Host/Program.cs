@@ -1,5 +1,5 @@
 // Example host: stands in for the CAD program's part. It opens a drawing from the stand-in's text
-// form, loads the plug-in, calls each Initialize(), then reads command names from standard input as
+// form, loads the plug-in, calls its start class's Initialize(), then reads command names from standard input as
 // the CAD command line does and runs the matching [CommandMethod] or [LispFunction]. The rest of the
 // input answers the commands' prompts. LIST prints the drawing's entities; SAVE path writes them.
 // PDFIMPORT stands in for the host's own PDF import (see PdfImport).
@@ -50,13 +50,8 @@ static class Program
                 catch (FileNotFoundException) { } // a method whose signature names a WPF type
             }
         }
-        foreach (Type t in types)
-        {
-            bool app;
-            try { app = typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract; }
-            catch (TypeLoadException) { continue; } // a type whose fields are WPF types
-            if (app) ((IExtensionApplication)Activator.CreateInstance(t)).Initialize();
-        }
+        Type start = StartClass(asm, types);
+        if (start != null) ((IExtensionApplication)Activator.CreateInstance(start)).Initialize();
         CadApp.RaiseIdle();
 
         var instances = new Dictionary<Type, object>();
@@ -84,6 +79,22 @@ static class Program
         }
         Console.WriteLine();
         return 0;
+    }
+
+    /// <summary>
+    /// The one start class, as the CAD program picks it: the type the assembly's ExtensionApplication attribute names,
+    /// else the first IExtensionApplication among its types.
+    /// </summary>
+    static Type StartClass(Assembly asm, Type[] types)
+    {
+        var named = asm.GetCustomAttribute<ExtensionApplicationAttribute>();
+        if (named != null) return named.Type;
+        foreach (Type t in types)
+        {
+            try { if (typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract) return t; }
+            catch (TypeLoadException) { } // a type whose fields are WPF types
+        }
+        return null;
     }
 
     static Task<string> _stdin;

@@ -21,6 +21,14 @@ namespace Gssoft.Gscad.Runtime
         public string GlobalName { get; }
     }
 
+    /// <summary>Names the assembly's start class, the one type whose Initialize the host calls.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ExtensionApplicationAttribute : Attribute
+    {
+        public ExtensionApplicationAttribute(Type type) { Type = type; }
+        public Type Type { get; }
+    }
+
     public interface IExtensionApplication
     {
         void Initialize();

@@ -74,20 +74,24 @@ namespace Drarazo.GstarCAD.Legacy.Tests
             .Where(s => s != null).ToArray();
 
         [Fact]
-        public void Start_CreatesTheClientAndQueuesTheMenuLoadOnTheFirstIdle()
+        public void Start_TheNamedStartClassShowsTheBannerCreatesTheClientLoadsTheMenuAndChecksForUpdates()
         {
+            // The host starts the one type the assembly's ExtensionApplication attribute names.
+            Type start = typeof(PluginCommands).Assembly.GetCustomAttribute<ExtensionApplicationAttribute>().Type;
             TextWriter oldOut = Console.Out;
             var output = new StringWriter();
             Console.SetOut(output);
             try
             {
-                new PluginEntry().Initialize();
+                ((IExtensionApplication)Activator.CreateInstance(start)).Initialize();
                 CadApp.RaiseIdle();
             }
             finally { Console.SetOut(oldOut); }
+            Assert.Contains("[ MSPDF ]", output.ToString());
             Assert.NotNull(PluginCommands._apiClient);
             Assert.Contains("Auto-loading pulldown menu", output.ToString());
             Assert.Contains("Drarazo.mnu", Editor_Pending());
+            Assert.NotNull(typeof(PluginCommands).GetField("_startupUpdateTask", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         static string Editor_Pending()
@@ -109,10 +113,11 @@ namespace Drarazo.GstarCAD.Legacy.Tests
         }
 
         [Fact]
-        public void Plan_IsReadOnlyAndValidatesAnEmptyPlan()
+        public void Plan_PreviewsTheOperationsAndLeavesTheDrawingUnchanged()
         {
             string[] before = Texts();
             string output = Run("MSPLAN", "all");
+            Assert.Matches(@"计划操作数\s*:\s*[1-9]", output);
             Assert.Contains("结构校验      : 通过", output);
             Assert.Equal(before, Texts());
         }
