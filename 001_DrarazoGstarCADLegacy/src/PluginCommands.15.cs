@@ -8,7 +8,10 @@ namespace Drarazo.GstarCAD.Legacy
     {
         /// <summary>
         /// The one service client every command shares. The plug-in's start creates it through
-        /// CreateApiClient; commands set its AuthToken from the saved login before each call.
+        /// CreateApiClient with the saved login's token; MSLOGIN and MSLOGOUT change it, and the
+        /// account commands (balance, pay, referrals, redeem, recover) and the stroke-text dialog
+        /// set it again from the saved login before they call. Translation, batch and claim use
+        /// the token it holds.
         /// </summary>
         internal static DrarazoApiClient _apiClient;
 

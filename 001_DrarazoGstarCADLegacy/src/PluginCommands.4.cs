@@ -108,7 +108,9 @@ namespace Drarazo.GstarCAD.Legacy
             try
             {
                 var drawingId = CadDrawingIdentity.ResolveDrawingId(db, null);
-                batchOptions = options; batchDrawingId = drawingId; batchEvidence = persistEvidence;
+                batchOptions = options;
+                batchDrawingId = drawingId;
+                batchEvidence = persistEvidence;
                 if (string.IsNullOrWhiteSpace(drawingId))
                 {
                     detail.ErrorCode = "no_drawing_id";

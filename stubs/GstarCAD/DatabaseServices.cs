@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Gssoft.Gscad.Geometry;
 using Gssoft.Gscad.GraphicsInterface;
@@ -61,10 +62,14 @@ namespace Gssoft.Gscad.DatabaseServices
         public Transaction StartOpenCloseTransaction() => new Transaction();
     }
 
-    /// <summary>Objects are changed in place; ending without Commit erases the objects this transaction added.</summary>
+    /// <summary>
+    /// Objects are changed in place; ending without Commit puts back what each object held when this transaction first
+    /// opened it for write, and erases the objects it added.
+    /// </summary>
     public class Transaction : IDisposable
     {
         readonly List<DBObject> _added = new List<DBObject>();
+        readonly Dictionary<DBObject, DBObject> _saved = new Dictionary<DBObject, DBObject>();
         bool _done;
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
@@ -73,7 +78,16 @@ namespace Gssoft.Gscad.DatabaseServices
             var o = id.Object;
             if (o == null) throw new Runtime.Exception(id.IsNull ? ErrorStatus.NullObjectId : ErrorStatus.InvalidInput);
             if (o.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
+            o.OpenedBy = this;
+            if (mode == OpenMode.ForWrite) Save(o);
             return o;
+        }
+        internal void Save(DBObject o)
+        {
+            if (_saved.ContainsKey(o)) return;
+            var saved = (DBObject)o.Clone();
+            saved.IsErased = o.IsErased;
+            _saved[o] = saved;
         }
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (add) _added.Add(obj); }
         public void Commit() => _done = true;
@@ -81,6 +95,7 @@ namespace Gssoft.Gscad.DatabaseServices
         {
             if (_done) return;
             _done = true;
+            foreach (var s in _saved) s.Key.Restore(s.Value);
             foreach (var o in _added) o.IsErased = true;
         }
         public void Dispose() => Abort();
@@ -96,7 +111,16 @@ namespace Gssoft.Gscad.DatabaseServices
         public bool IsErased { get; internal set; }
         public bool HasFields => false;
         public ObjectId ExtensionDictionary { get; private set; }
-        public void UpgradeOpen() { }
+        internal Transaction OpenedBy;
+        public void UpgradeOpen() => OpenedBy?.Save(this);
+        /// <summary>Takes back the fields of the saved copy that its own class and those below DBObject declare, and IsErased.</summary>
+        internal void Restore(DBObject saved)
+        {
+            for (Type t = GetType(); t != typeof(DBObject); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(this, f.GetValue(saved));
+            IsErased = saved.IsErased;
+        }
         public void Erase() => Erase(true);
         public void Erase(bool erasing) => IsErased = erasing;
         public override object Clone()

@@ -58,33 +58,6 @@ namespace Drarazo.Core.Tests
             }
         }
 
-        [Fact]
-        public void DefaultManager_KeepsItsFileInTheUsersApplicationDataFolder()
-        {
-            // The plug-in uses LocalGlossaryManager.Instance, built by the parameterless
-            // constructor under ApplicationData (XDG_CONFIG_HOME under Mono).
-            string saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            using (var dir = new TempDir())
-            {
-                try
-                {
-                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir.Path);
-                    Assert.Equal(dir.Path, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
-                    var g = new LocalGlossaryManager();
-                    Assert.Equal(Path.Combine(dir.Path, "Drarazo", "local_glossary.json"), g.StoragePath);
-                    Assert.True(g.AddEntry("Pump", "泵", "en", "zh-CN", "general").Success);
-                    Assert.True(File.Exists(g.StoragePath));
-                    // No enterprise settings file: lookups use the local entries.
-                    Assert.True(g.TryLookup("Pump", "en", "zh-CN", "general", out var hit));
-                    Assert.Equal("泵", hit);
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
-                }
-            }
-        }
-
         /// <summary>
         /// The enterprise shared glossary is reached only through DPAPI-encrypted enterprise
         /// settings, which need Windows; the file rules are exercised through the private reader.

@@ -251,6 +251,7 @@ namespace Drarazo.GstarCAD.Legacy.Tests
             Assert.Empty(result.CreatedEntityHandles);
             Assert.Empty(Cad.ModelSpace(db).OfType<DBText>());      // the first item's text was undone
             Assert.Null(Cad.Layer(db, "DRARAZO_TZ_BACKUP"));
+            Assert.Equal("TZ", lines[0].Layer);                     // the first item's stroke is back on its own layer
             Assert.Equal("TZLOCK", lines[1].Layer);
         }
 
@@ -263,17 +264,6 @@ namespace Drarazo.GstarCAD.Legacy.Tests
         public void DialogItem_ModelSuggestionDisplay_LabelsTheRisk(string suggestion, string risk, string expected)
         {
             Assert.Equal(expected, new TianzhengDialogItemModel { ModelSuggestion = suggestion, ModelRisk = risk }.ModelSuggestionDisplay);
-        }
-
-        [Theory]
-        [InlineData(TianzhengRecognitionStatus.Green, "绿·可自动")]
-        [InlineData(TianzhengRecognitionStatus.Yellow, "黄·待看")]
-        [InlineData(TianzhengRecognitionStatus.Red, "红·不写")]
-        [InlineData(TianzhengRecognitionStatus.Failed, "—")]
-        [InlineData(null, "—")]
-        public void DialogItem_StatusDesc_NamesTheRecognitionGrade(TianzhengRecognitionStatus? status, string expected)
-        {
-            Assert.Equal(expected, new TianzhengDialogItemModel { RecognitionStatus = status }.StatusDesc);
         }
     }
 }

@@ -3,12 +3,5 @@ namespace Drarazo.Core.Models;
 /// <summary>本地翻译任务的状态。</summary>
 public enum JobState
 {
-    Created,
-    Extracted,
-    Quoted,
-    Translating,
-    Translated,
-    Committed,
-    Failed,
-    Cancelled
+    Created
 }

@@ -3,7 +3,6 @@ namespace Drarazo.Core.Models.Contracts;
 /// <summary>翻译单元类型。同一取值的别名指向同一成员。</summary>
 public enum TranslationUnitType
 {
-    Unknown = 0,
     SingleText = 1,
     DBText = SingleText,
     TextEntity = SingleText,
@@ -29,7 +28,7 @@ public enum TranslationUnitType
     MultiLeaderText = LeaderText
 }
 
-public enum TranslationUnitStatus { Detected, Clustered, Translated, WrittenBack, Skipped }
+public enum TranslationUnitStatus { Detected, Clustered }
 
 public enum ShouldTranslateDecision
 {
@@ -47,7 +46,7 @@ public enum ShouldMergeDecision { Separate, Merge, NeedContext }
 
 public enum DecisionType { ShouldTranslate, ShouldMerge, WritebackMode, BackupStrategy }
 
-public enum DecisionSource { LocalRule, Cloud, User }
+public enum DecisionSource { LocalRule }
 
 public enum ProtectedTokenType { Placeholder, MTextControlCode }
 
