@@ -6,8 +6,8 @@ namespace Drarazo.GstarCAD.Legacy
 {
     /// <summary>
     /// The plug-in's start: the host calls Initialize once when it loads the assembly. It shows the
-    /// PDF module's banner, creates the shared service client, loads the menu, starts the update check and shows the saved
-    /// sign-in state in the ribbon.
+    /// PDF module's banner, creates the shared service client, loads the menu, starts the update
+    /// check and shows the saved sign-in state in the ribbon.
     /// </summary>
     public class PluginEntry : IExtensionApplication
     {
