@@ -471,7 +471,7 @@ namespace Drarazo.GstarCAD.Legacy
                 if (status == "未处理(已取消)" &&
                     failureReason != "batch_canceled_before_file")
                     throw new IOException("图纸「" + displayName + "」的取消记录不完整；请先核查任务和输出图纸。");
-                if (status != "成功" && status != "成功(有跳过)" && status != "已翻跳过" && status != "跳过" && status != "失败" && status != "未处理(已取消)")
+                if (status != "成功" && status != "成功(有跳过)" && status != "已翻跳过" && status != "跳过" && status != "失败" && status != "未处理(已取消)" && status != "延后(字符上限)")
                     throw new IOException("图纸「" + displayName + "」的报表状态无法识别；请查看原报表并核对任务和输出图纸。");
                 bool retryableSkip = status == "跳过" &&
                     (failureReason == "open_in_cad" || failureReason == "read_only");

@@ -275,6 +275,7 @@ namespace Drarazo.GstarCAD.Legacy.Tests
                     rows.Add(Row("a.dwg", "失败", "open_failed:x", FailedBeforeCloud));
                     rows.Add(Row("sub/b.dwg", "成功", "", e => { e.phase = "completed"; e.persistence = "saved"; }));
                     rows.Add(Row("c.dwg", "跳过", "open_in_cad"));
+                    rows.Add(Row("d.dwg", "延后(字符上限)", "deferred_char_limit", e => e.phase = "deferred"));
                     break;
                 case "legacySafe": rows.Add(Row("a.dwg", "失败", "open_failed:locked")); break;
                 case "cancelledRun":
