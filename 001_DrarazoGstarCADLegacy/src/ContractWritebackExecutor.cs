@@ -1726,12 +1726,13 @@ namespace Drarazo.GstarCAD.Legacy
                 double gap = h * (1.0 + ratio * 0.5);
 
                 double af = anchorFrac < 0 ? 0 : (anchorFrac > 1 ? 1 : anchorFrac);
-                // Both directions give the same distance, and only the sign below differs.
+                // Right clears the source's right edge and left clears its left edge, each by the
+                // translation's own extent on that side; the sign below sets the direction.
                 // Example: height 2.5, ratio 1, source "AB" at factor 0.7 (1.925), translation
-                // "中文" (5), anchor 0: 1.925 + 0 + 3.75 = 5.675.
+                // "中文" (5), anchor 0, right: 1.925 + 0 + 3.75 = 5.675.
                 double center = dir == "right"
                     ? srcW * (1.0 - af) + redW * af + gap
-                    : redW * af + srcW * (1.0 - af) + gap;
+                    : srcW * af + redW * (1.0 - af) + gap;
 
                 // A side offset beyond 15 heights falls back to placement below.
                 if (center > h * 15.0)
