@@ -476,7 +476,7 @@ namespace Drarazo.GstarCAD.Legacy
                     st.MainIsTtf = IsTtfName(st.MainFont) || (!string.IsNullOrEmpty(face) && string.IsNullOrEmpty(main));
                     // Dependent, shape-file and vertical styles are all flagged external.
                     st.IsExternal = rec.IsDependent || rec.IsShapeFile || rec.IsVertical;
-                    st.SpecialFace = rec.Font.Bold || rec.Font.Italic;
+                    try { st.SpecialFace = rec.Font.Bold || rec.Font.Italic; } catch { }
                     // An empty font name is never reported as missing. Only a non-empty name that
                     // FontAvailable rejects counts.
                     st.MainMissing = !string.IsNullOrEmpty(st.MainFont) && !FontAvailable(st.MainFont);
