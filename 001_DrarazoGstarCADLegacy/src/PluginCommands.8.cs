@@ -218,7 +218,11 @@ namespace Drarazo.GstarCAD.Legacy
                     if (br == null) continue;
                     foreach (ObjectId attId in br.AttributeCollection)
                     {
-                        var attr = tr.GetObject(attId, OpenMode.ForWrite) as AttributeReference;
+                        var attr = tr.GetObject(attId, OpenMode.ForRead) as AttributeReference;
+                        if (attr == null) continue;
+                        var attLayer = tr.GetObject(attr.LayerId, OpenMode.ForRead) as LayerTableRecord;
+                        if (attLayer != null && attLayer.IsLocked) continue;
+                        attr.UpgradeOpen();
                         // Only attributes for which RestoreSingleLineAttribute returns true are
                         // counted. Selected objects that are not block references are skipped.
                         if (attr != null && ContractWritebackExecutor.RestoreSingleLineAttribute(tr, attr)) restored++;
