@@ -360,7 +360,7 @@ namespace Drarazo.GstarCAD.Legacy
                             if (factor > 3.0) factor = 3.0;
                             try {
                                 para.LineSpacingStyle = LineSpacingStyle.Exactly;
-                                para.LineSpacingFactor = factor;
+                                para.LineSpacingDistance = factor * srcH;
                             } catch {
                                 // 旧版 GstarCAD 无这两个属性，保持默认行距
                             }

@@ -102,6 +102,8 @@ namespace Gssoft.Gscad.DatabaseServices
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public LineSpacingStyle LineSpacingStyle { get; set; } = LineSpacingStyle.AtLeast;
         public double LineSpacingFactor { get; set; } = 1;
+        /// <summary>The distance between baselines; the factor's spacing is 5/3 of the height.</summary>
+        public double LineSpacingDistance { get => LineSpacingFactor * 5.0 / 3 * TextHeight; set => LineSpacingFactor = value / (5.0 / 3 * TextHeight); }
         public Vector3d Normal { get; set; } = new Vector3d(0, 0, 1);
         public ObjectId TextStyleId { get => StyleId; set => StyleId = value; }
         public string TextStyleName => StyleName;

@@ -155,6 +155,8 @@ namespace Drarazo.GstarCAD.Legacy.Tests
             Run("MSC", paragraph.Handle.ToString());
             Assert.Contains("Check all dimensions on site", Texts());
             Assert.Contains("before starting the work", Texts());
+            // The paragraph keeps the rows' own spacing, so the split rows stand where they were.
+            Assert.Equal(16, Cad.Single<DBText>(_db, t => t.TextString == "before starting the work").Position.Y, 6);
         }
 
         [Fact]
