@@ -76,6 +76,18 @@ namespace Drarazo.GstarCAD.Legacy.Tests
         }
 
         [Fact]
+        public void ClassicXrefWithACommentLine_StopsReadingTheTableInsteadOfHanging()
+        {
+            string text = Latin1.GetString(ClassicPdf(FlatTree(2))).Replace("\nxref\n", "\nxref\n% written by hand\n");
+            using (var dir = new TempDir())
+            {
+                var count = System.Threading.Tasks.Task.Run(() => Count(dir, Latin1.GetBytes(text)));
+                Assert.True(count.Wait(TimeSpan.FromSeconds(10)), "the page count did not return");
+                Assert.Equal(2, count.Result);
+            }
+        }
+
+        [Fact]
         public void IncrementalUpdate_NewestSectionOverridesTheOlderObjects()
         {
             // A one-page file, then an update that replaces the page tree (object 2) with two kids.

@@ -215,10 +215,12 @@ namespace TorbeVel.Pdf
                 }
 
                 // A subsection header such as "0 6" covers objects 0 to 5.
+                int headerStart = pos;
                 int startId = ReadInt(bytes, ref pos);
                 SkipWhitespace(bytes, ref pos);
                 int count = ReadInt(bytes, ref pos);
                 SkipWhitespace(bytes, ref pos);
+                if (pos == headerStart) break;
 
                 for (int i = 0; i < count; i++)
                 {
