@@ -1079,7 +1079,10 @@ namespace TorbeVel.Pdf
                 // maxX 594 plus spacing 50 gives 644. The first page stays where it was imported.
                 double targetMinX = _gstarFirstPage ? 0 : (_gstarCurrentMaxX + _gstarSpacing);
 
-                ResultBuffer rbResult = LayoutPage(new ResultBuffer(
+                ResultBuffer rbResult;
+                // The timer tick runs outside any command, so the document is locked for the write.
+                using (doc.LockDocument())
+                rbResult = LayoutPage(new ResultBuffer(
                     new TypedValue((int)LispDataType.Text, lastHandleHex),
                     new TypedValue((int)LispDataType.Real, targetMinX),
                     new TypedValue((int)LispDataType.Int16, _gstarAlignBottom ? 1 : 0),
