@@ -1542,11 +1542,12 @@ namespace Drarazo.GstarCAD.Legacy
             // 提取输入框数值验证
             double offset = 1.0;
             double parsedOffset;
-            // Parsing uses the invariant culture, so only a period is accepted as the decimal
-            // separator. Text that fails to parse, or parses to NaN or infinity, keeps the default
-            // 1.0. Parsed values are clamped to the spinner's own 0.1–5.0 range: "7" becomes 5.0
-            // and "0.05" becomes 0.1.
-            if (double.TryParse(_txtOffsetRatio.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedOffset))
+            // Parsing tries the invariant culture first and then the current culture, so the
+            // separator the fields are formatted with is accepted. Text that fails to parse, or
+            // parses to NaN or infinity, keeps the default 1.0. Parsed values are clamped to the
+            // spinner's own 0.1–5.0 range: "7" becomes 5.0 and "0.05" becomes 0.1.
+            if (double.TryParse(_txtOffsetRatio.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedOffset)
+                || double.TryParse(_txtOffsetRatio.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out parsedOffset))
             {
                 if (!double.IsNaN(parsedOffset) && !double.IsInfinity(parsedOffset))
                 {
@@ -1558,7 +1559,8 @@ namespace Drarazo.GstarCAD.Legacy
             double parsedScale;
             // Same rules as the offset, using the height spinner's range: "4" becomes 3.0, "0.1"
             // becomes 0.2, and unparsable text keeps 1.0.
-            if (double.TryParse(_txtHeightScale.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedScale))
+            if (double.TryParse(_txtHeightScale.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedScale)
+                || double.TryParse(_txtHeightScale.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out parsedScale))
             {
                 if (!double.IsNaN(parsedScale) && !double.IsInfinity(parsedScale))
                 {
