@@ -45,6 +45,18 @@ namespace Drarazo.Core.Tests
         }
 
         [Fact]
+        public void AHandEditedFileWithANullItem_LoadsEveryOtherEntry()
+        {
+            using (var dir = new TempDir())
+            {
+                string path = dir.File("g.json");
+                File.WriteAllText(path, "[{\"SourceText\":\"Pump\",\"TranslatedText\":\"泵\",\"SourceLang\":\"en\",\"TargetLang\":\"zh-CN\",\"Domain\":\"general\",\"IsEnabled\":true}," +
+                    "null,{\"SourceText\":\"Valve\",\"TranslatedText\":\"阀\",\"SourceLang\":\"en\",\"TargetLang\":\"zh-CN\",\"Domain\":\"general\",\"IsEnabled\":true}]");
+                Assert.Equal(2, new LocalGlossaryManager(path).GetEntryCount());
+            }
+        }
+
+        [Fact]
         public void AutoSourceLookup_WithTwoSourceLanguages_IsAmbiguousAndMisses()
         {
             using (var dir = new TempDir())

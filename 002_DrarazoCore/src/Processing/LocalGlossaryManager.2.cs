@@ -932,12 +932,11 @@ namespace Drarazo.Core.Processing
                 {
                     lock (_lock)
                     {
-                        // Same rules as restore: blank source text is dropped and later duplicates
-                        // win.
+                        // Null items and blank source text are dropped, and later duplicates win.
                         _entries.Clear();
                         foreach (var entry in loaded)
                         {
-                            if (!string.IsNullOrWhiteSpace(entry.SourceText))
+                            if (entry != null && !string.IsNullOrWhiteSpace(entry.SourceText))
                             {
                                 string key = BuildKey(entry.SourceLang, entry.TargetLang, entry.Domain, entry.SourceText);
                                 _entries[key] = entry;
