@@ -111,7 +111,7 @@ namespace Drarazo.Core.Processing
         /// </summary>
         private static readonly Regex TraditionalChineseCharsRegex =
 
-            new Regex(@"[體點門開關國標準設計圖紙鋼鐵線號碼變壓區處產品質規應與為這樣發結構裝備說檢驗總覽導運轉軸齒輪鏈條絲氣動電機儀間許寬圓錐節閘閉衝擊熱銹鏜銑閥溫測試術護雙鋁銅鈦執]", RegexOptions.Compiled);
+            new Regex(@"[體點門開關國標準設計圖紙鋼鐵線號碼變壓區處產質規應與為這樣發結構裝備說檢驗總覽導運轉軸齒輪鏈條絲氣動電機儀間許寬圓錐節閘閉衝擊熱銹鏜銑閥溫測試術護雙鋁銅鈦執]", RegexOptions.Compiled);
 
 
 
