@@ -329,19 +329,19 @@ namespace Drarazo.AutoCAD.Legacy
                 BilingualPosition pos = options != null ? options.Position : BilingualPosition.Below;
                 
                 // \C{n}; is the MText inline color code and \P is a paragraph break. Above and
-                // Left append \C0; so the source after the translation switches to color index 0.
+                // Left wrap the translation in braces so the color does not reach the source.
                 string colorCmd = (color > 0 && color <= 256) ? $"\\C{color};" : "";
 
                 switch (pos)
                 {
                     case BilingualPosition.Above:
-                        mText.Contents = colorCmd + item.TranslatedText + "\\P\\C0;" + item.SourceText;
+                        mText.Contents = "{" + colorCmd + item.TranslatedText + "}\\P" + item.SourceText;
                         break;
                     case BilingualPosition.Right:
                         mText.Contents = item.SourceText + "  " + colorCmd + item.TranslatedText;
                         break;
                     case BilingualPosition.Left:
-                        mText.Contents = colorCmd + item.TranslatedText + "\\C0;  " + item.SourceText;
+                        mText.Contents = "{" + colorCmd + item.TranslatedText + "}  " + item.SourceText;
                         break;
                     case BilingualPosition.Below:
                     default:
