@@ -1722,7 +1722,7 @@ namespace Drarazo.AutoCAD.Legacy
                 if (af < 0.0) af = 0.0; else if (af > 1.0) af = 1.0;
                 double shift = (posL == "right")
                     ? rowWidthSrc * (1.0 - af) + rowWidthTrans * af + gap
-                    : rowWidthTrans * af + rowWidthSrc * (1.0 - af) + gap;
+                    : rowWidthTrans * (1.0 - af) + rowWidthSrc * af + gap;
                 // A shift beyond 15 heights stops placing the text sideways and falls back to the
                 // below offset.
                 if (shift > height * 15.0)
