@@ -343,11 +343,12 @@ namespace Drarazo.AutoCAD.Legacy
                         {
                             BlockTableRecord mr=null;
                             try{mr=tr.GetObject(mid,OpenMode.ForRead) as BlockTableRecord;}catch{continue;}
-                            // Only entities inside ordinary named block definitions are counted;
-                            // layout, anonymous, erased and xref blocks are skipped. The cleanup
+                            // Entities in model space, paper space layouts and ordinary named
+                            // block definitions are counted; anonymous, erased and xref blocks are
+                            // skipped. The cleanup
                             // pass uses the same filter, so what it erases matches what was
                             // counted here.
-                            if(mr==null||mr.IsErased||mr.IsLayout||mr.IsAnonymous||mr.IsFromExternalReference)continue;
+                            if(mr==null||mr.IsErased||(mr.IsAnonymous&&!mr.IsLayout)||mr.IsFromExternalReference)continue;
                             foreach(ObjectId eid in mr)
                             {
                                 DBObject obj=null;
@@ -421,7 +422,7 @@ namespace Drarazo.AutoCAD.Legacy
                                 {
                                     BlockTableRecord br=null;
                                     try{br=tr.GetObject(bid,OpenMode.ForRead) as BlockTableRecord;}catch{continue;}
-                                    if(br==null||br.IsErased||br.IsLayout||br.IsAnonymous||br.IsFromExternalReference)continue;
+                                    if(br==null||br.IsErased||(br.IsAnonymous&&!br.IsLayout)||br.IsFromExternalReference)continue;
                                     BlockTableRecord bw=null;
                                     foreach(ObjectId eid in br)
                                     {
