@@ -183,8 +183,9 @@ namespace Drarazo.AutoCAD.Legacy
         }
 
         /// <summary>
-        /// Only block references in the selection are visited. Each attribute is opened for write
-        /// and handed to RestoreSingleLineAttribute, and only true results are counted.
+        /// Only block references in the selection are visited. Each attribute not on a locked layer
+        /// is opened for write and handed to RestoreSingleLineAttribute, and only true results are
+        /// counted.
         /// </summary>
         [CommandMethod("MSATTRRESTORE")]
         public void RestoreAttributes()
@@ -203,8 +204,12 @@ namespace Drarazo.AutoCAD.Legacy
                     if (block == null) continue;
                     foreach (ObjectId id in block.AttributeCollection)
                     {
-                        var attribute = tr.GetObject(id, OpenMode.ForWrite) as AttributeReference;
-                        if (attribute != null && ContractWritebackExecutor.RestoreSingleLineAttribute(tr, attribute)) restored++;
+                        var attribute = tr.GetObject(id, OpenMode.ForRead) as AttributeReference;
+                        if (attribute == null) continue;
+                        var layer = tr.GetObject(attribute.LayerId, OpenMode.ForRead) as LayerTableRecord;
+                        if (layer != null && layer.IsLocked) continue;
+                        attribute.UpgradeOpen();
+                        if (ContractWritebackExecutor.RestoreSingleLineAttribute(tr, attribute)) restored++;
                     }
                 }
                 // One commit covers every attribute in the selection.
