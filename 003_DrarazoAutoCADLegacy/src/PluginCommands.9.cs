@@ -292,18 +292,19 @@ namespace Drarazo.AutoCAD.Legacy
                     newMText.Location = new Point3d(minX, first.Position.Y + first.Height, first.Position.Z);
                     newMText.Contents = joined;
 
-                    // 用首行到末行的平均基线间距求行距因子 = 实测行距 / 字高，限制在 0.5 ~ 3.0
+                    // 用首行到末行的平均基线间距求行距因子 = 实测行距 / (字高 × 5/3)，限制在 0.5 ~ 3.0
                     if (rows.Count >= 2 && rowYs.Count == rows.Count && Math.Abs(first.Rotation) < 0.01)
                     {
                         // This is the average pitch from top to bottom row. For example, rows at Y
-                        // 100, 95 and 90 give (100-90)/2 = 5, and with h = 2.5 the factor is 2.0.
+                        // 100, 95 and 90 give (100-90)/2 = 5, and with h = 2.5 the factor is
+                        // 5 / (2.5 * 5/3) = 1.2, since MText spacing is factor * 5/3 * height.
                         double baselineStep = (rowYs[0] - rowYs[rowYs.Count - 1]) / (rows.Count - 1);
                         double h = (first.Height > 0) ? first.Height : avgH;
                         // Pitches outside 0.5 to 5 average heights keep the default spacing. The
                         // factor itself is then clamped to 0.5 to 3.0.
                         if (baselineStep > 0.5 * avgH && baselineStep < 5.0 * avgH && h > 0)
                         {
-                            double f = baselineStep / h;
+                            double f = baselineStep / (h * 5.0 / 3.0);
                             if (f < 0.5) f = 0.5;
                             if (f > 3.0) f = 3.0;
                             try
