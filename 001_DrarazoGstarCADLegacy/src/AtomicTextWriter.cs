@@ -312,21 +312,21 @@ namespace Drarazo.GstarCAD.Legacy
             {
                 var pos = options?.Position ?? BilingualPosition.Below;
                 // In bilingual mode colour is set only inline with \C codes, and the entity's own
-                // ColorIndex is left as it was. Above and Left end the coloured run with \C0;
-                // before the source text, while Right and Below put the translation last and need
-                // no reset.
+                // ColorIndex is left as it was. Above and Left wrap the translation in braces so
+                // its colour does not reach the source text, while Right and Below put the
+                // translation last and need no group.
                 string colorPrefix = (colorIndex > 0 && colorIndex <= 256) ? $"\\C{colorIndex};" : "";
 
                 switch (pos)
                 {
                     case BilingualPosition.Above:
-                        mText.Contents = colorPrefix + item.TranslatedText + "\\P\\C0;" + item.SourceText;
+                        mText.Contents = "{" + colorPrefix + item.TranslatedText + "}\\P" + item.SourceText;
                         break;
                     case BilingualPosition.Right:
                         mText.Contents = item.SourceText + "  " + colorPrefix + item.TranslatedText;
                         break;
                     case BilingualPosition.Left:
-                        mText.Contents = colorPrefix + item.TranslatedText + "\\C0;  " + item.SourceText;
+                        mText.Contents = "{" + colorPrefix + item.TranslatedText + "}  " + item.SourceText;
                         break;
                     case BilingualPosition.Below:
                     default:
