@@ -358,10 +358,11 @@ namespace Drarazo.GstarCAD.Legacy
                             BlockTableRecord br = null;
                             try { br = tr.GetObject(id, OpenMode.ForRead) as BlockTableRecord; }
                             catch { continue; }
-                            // Erased, layout, anonymous and external-reference block records are
+                            // Model space, paper space layouts and named block definitions are
+                            // counted; erased, anonymous and external-reference block records are
                             // skipped. The cleanup loop applies the same filter, so scan and
                             // cleanup count the same entities.
-                            if (br == null || br.IsErased || br.IsLayout || br.IsAnonymous || br.IsFromExternalReference) continue;
+                            if (br == null || br.IsErased || (br.IsAnonymous && !br.IsLayout) || br.IsFromExternalReference) continue;
                             foreach (ObjectId eid in br)
                             {
                                 DBObject o = null;
@@ -435,7 +436,7 @@ namespace Drarazo.GstarCAD.Legacy
                                     BlockTableRecord br = null;
                                     try { br = tr.GetObject(id, OpenMode.ForRead) as BlockTableRecord; }
                                     catch { continue; }   // 残缺块记录可能抛异常，跳过不影响清理
-                                    if (br == null || br.IsErased || br.IsLayout || br.IsAnonymous || br.IsFromExternalReference) continue;
+                                    if (br == null || br.IsErased || (br.IsAnonymous && !br.IsLayout) || br.IsFromExternalReference) continue;
                                     BlockTableRecord writable = null;
                                     foreach (ObjectId eid in br)
                                     {
