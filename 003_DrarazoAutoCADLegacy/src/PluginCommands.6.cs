@@ -440,7 +440,7 @@ namespace Drarazo.AutoCAD.Legacy
                     // Dependent (xref), shape-file and vertical styles are all flagged as
                     // external.
                     st.IsExternal = rec.IsDependent || rec.IsShapeFile || rec.IsVertical;
-                    st.SpecialFace = rec.Font.Bold || rec.Font.Italic;
+                    try { st.SpecialFace = rec.Font.Bold || rec.Font.Italic; } catch { }
                     // An empty font name is never reported as missing.
                     st.MainMissing = !string.IsNullOrEmpty(st.MainFont) && !FontAvailable(st.MainFont);
                     st.BigMissing = !string.IsNullOrEmpty(big) && !FontAvailable(big);
