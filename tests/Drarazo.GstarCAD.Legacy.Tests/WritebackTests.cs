@@ -232,6 +232,24 @@ namespace Drarazo.GstarCAD.Legacy.Tests
             Assert.True(layer.IsOff && !layer.IsPlottable && !layer.IsLocked);
         }
 
+        [Fact]
+        public void Tianzheng_ExtractPaths_SamplesTheArcOfABulgedPolylineStroke()
+        {
+            var db = Cad.Open(_dir, "LAYER TZ");
+            var stroke = new Polyline { Layer = "TZ" };
+            stroke.AddVertexAt(0, new Point2d(10, 0), Math.Tan(Math.PI / 8), 0, 0);   // a quarter circle about the origin
+            stroke.AddVertexAt(1, new Point2d(0, 10), 0, 0, 0);
+            stroke.AddVertexAt(2, new Point2d(0, 14), 0, 0, 0);
+            Cad.AddToBlock(db, BlockTableRecord.ModelSpace, stroke);
+
+            var path = Assert.Single(TianzhengStrokeRasterizer.ExtractPaths(db, new[] { stroke.Handle.ToString() }));
+
+            // Sampled along the arc, not drawn as its chord: every point but the last lies on it.
+            Assert.True(path.Points.Count > 3);
+            Assert.All(path.Points.Take(path.Points.Count - 1), p => Assert.Equal(10, Math.Sqrt(p.X * p.X + p.Y * p.Y), 6));
+            Assert.Equal(new Point2d(0, 14), path.Points.Last());
+        }
+
         [Theory]
         [InlineData("missingStroke")]
         [InlineData("lockedStroke")]
