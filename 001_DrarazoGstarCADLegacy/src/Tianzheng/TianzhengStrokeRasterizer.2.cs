@@ -232,9 +232,9 @@ public static class TianzhengStrokeRasterizer
             int segments = pl.Closed ? n : n - 1;
             for (int i = 0; i < segments; i++)
             {
-                if (!source.ArcSegmentWcs(i, out StrokeXYZ start,
-                        out double expectedRadius, out StrokeXYZ expectedCenter,
-                        out StrokeXYZ expectedEnd))
+                if (!source.ArcSegmentWcs(i, out StrokeXYZ expectedCenter,
+                        out double expectedRadius, out StrokeXYZ expectedChordMid,
+                        out StrokeXYZ expectedArcMid))
                 {
                     // When ArcSegmentWcs reports no arc for a segment, that segment gets no
                     // runtime check.
@@ -242,34 +242,34 @@ public static class TianzhengStrokeRasterizer
                 }
 
                 CircularArc3d geometry = pl.GetArcSegmentAt(i);
-                double epsilon = TianzhengStrokeGeometry.CheckEpsilon(expectedRadius, start);
+                double epsilon = TianzhengStrokeGeometry.CheckEpsilon(expectedRadius, expectedCenter);
                 Interval interval = geometry.GetInterval();
                 Point3d middle = geometry.EvaluatePoint(
                     (interval.LowerBound + interval.UpperBound) / 2.0);
-                StrokeXYZ geometricEnd = P(geometry.Center);
-                StrokeXYZ projectedEnd = new StrokeXYZ(
-                    expectedEnd.X - expectedCenter.X,
-                    expectedEnd.Y - expectedCenter.Y,
-                    expectedEnd.Z - expectedCenter.Z);
-                StrokeXYZ projectedMiddle = new StrokeXYZ(
+                StrokeXYZ geometricCenter = P(geometry.Center);
+                StrokeXYZ expectedBulge = new StrokeXYZ(
+                    expectedArcMid.X - expectedChordMid.X,
+                    expectedArcMid.Y - expectedChordMid.Y,
+                    expectedArcMid.Z - expectedChordMid.Z);
+                StrokeXYZ geometricBulge = new StrokeXYZ(
+                    middle.X - expectedChordMid.X,
+                    middle.Y - expectedChordMid.Y,
+                    middle.Z - expectedChordMid.Z);
+                StrokeXYZ geometricOffset = new StrokeXYZ(
+                    geometricCenter.X - expectedCenter.X,
+                    geometricCenter.Y - expectedCenter.Y,
+                    geometricCenter.Z - expectedCenter.Z);
+                StrokeXYZ middleFromCenter = new StrokeXYZ(
                     middle.X - expectedCenter.X,
                     middle.Y - expectedCenter.Y,
                     middle.Z - expectedCenter.Z);
-                StrokeXYZ geometricOffset = new StrokeXYZ(
-                    geometricEnd.X - start.X,
-                    geometricEnd.Y - start.Y,
-                    geometricEnd.Z - start.Z);
-                StrokeXYZ projectedMiddleOffset = new StrokeXYZ(
-                    middle.X - start.X,
-                    middle.Y - start.Y,
-                    middle.Z - start.Z);
                 // Any one of these four checks beyond epsilon rejects the whole polyline. A
-                // non-positive dot product means the runtime midpoint and the expected end point
-                // lie in opposite or perpendicular directions from the expected center.
+                // non-positive dot product means the runtime midpoint and the expected arc midpoint
+                // lie in opposite or perpendicular directions from the chord's midpoint.
                 if (geometricOffset.Length > epsilon
                     || Math.Abs(geometry.Radius - expectedRadius) > epsilon
-                    || Math.Abs(projectedMiddleOffset.Length - expectedRadius) > epsilon
-                    || projectedEnd.Dot(projectedMiddle) <= 0.0)
+                    || Math.Abs(middleFromCenter.Length - expectedRadius) > epsilon
+                    || expectedBulge.Dot(geometricBulge) <= 0.0)
                 {
                     // A Polyline stores its arcs in its native OCS plane.
                     // Any mismatch means the entity cannot be accepted as a

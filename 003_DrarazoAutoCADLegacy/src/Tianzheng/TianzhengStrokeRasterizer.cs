@@ -242,24 +242,24 @@ namespace Drarazo.AutoCAD.Legacy.Tianzheng
                 // the first. An open polyline has n - 1.
                 for (int i = 0; i < count; i++)
                 {
-                    StrokeXYZ start, center, end;
+                    StrokeXYZ center, chordMid, arcMid;
                     double radius;
                     // Segments the source does not report as arcs are not checked against AutoCAD.
-                    if (!source.ArcSegmentWcs(i, out start, out radius, out center, out end)) continue;
+                    if (!source.ArcSegmentWcs(i, out center, out radius, out chordMid, out arcMid)) continue;
                     CircularArc3d arc = lw.GetArcSegmentAt(i);
-                    double tolerance = TianzhengStrokeGeometry.CheckEpsilon(radius, start);
+                    double tolerance = TianzhengStrokeGeometry.CheckEpsilon(radius, center);
                     var range = arc.GetInterval();
                     StrokeXYZ mid = P(arc.EvaluatePoint((range.LowerBound + range.UpperBound) * 0.5));
-                    StrokeXYZ toCenter = P(arc.Center);
-                    var v1 = new StrokeXYZ(end.X - center.X, end.Y - center.Y, end.Z - center.Z);
-                    var v2 = new StrokeXYZ(mid.X - center.X, mid.Y - center.Y, mid.Z - center.Z);
-                    var startChord = new StrokeXYZ(toCenter.X - start.X, toCenter.Y - start.Y, toCenter.Z - start.Z);
-                    var midChord = new StrokeXYZ(mid.X - start.X, mid.Y - start.Y, mid.Z - start.Z);
+                    StrokeXYZ arcCenter = P(arc.Center);
+                    var v1 = new StrokeXYZ(arcMid.X - chordMid.X, arcMid.Y - chordMid.Y, arcMid.Z - chordMid.Z);
+                    var v2 = new StrokeXYZ(mid.X - chordMid.X, mid.Y - chordMid.Y, mid.Z - chordMid.Z);
+                    var centerOffset = new StrokeXYZ(arcCenter.X - center.X, arcCenter.Y - center.Y, arcCenter.Z - center.Z);
+                    var midFromCenter = new StrokeXYZ(mid.X - center.X, mid.Y - center.Y, mid.Z - center.Z);
                     // Failing any check rejects the whole polyline rather than drawing only its
                     // straight parts.
-                    if (startChord.Length > tolerance ||
+                    if (centerOffset.Length > tolerance ||
                         Math.Abs(arc.Radius - radius) > tolerance ||
-                        Math.Abs(midChord.Length - radius) > tolerance ||
+                        Math.Abs(midFromCenter.Length - radius) > tolerance ||
                         v1.Dot(v2) <= 0.0)
                     {
                         throw new StrokeGeometryException("ocs_arc_mismatch");
