@@ -182,12 +182,12 @@ namespace Drarazo.GstarCAD.Legacy
                     var blockTable = ot.GetObject(block.BlockTableRecord, OpenMode.ForRead, false) as BlockTableRecord;
                     // The owning block's definition must be live and not come from an external
                     // reference.
-                    if (blockTable == null || (blockTable as DBObject).IsErased || blockTable.IsFromExternalReference) return false;
+                    if (blockTable == null || blockTable.IsErased || blockTable.IsFromExternalReference) return false;
 
                     var layer = ot.GetObject(attr.LayerId, OpenMode.ForRead, false) as LayerTableRecord;
                     // Locked or frozen layers are refused, so the check passes only for attributes
                     // on a layer that is neither.
-                    if (layer == null || (layer as DBObject).IsErased || layer.IsLocked || layer.IsFrozen) return false;
+                    if (layer == null || layer.IsErased || layer.IsLocked || layer.IsFrozen) return false;
                     return true;
                 }
             }

@@ -653,7 +653,7 @@ namespace TorbeVel.Pdf
 
             // Argument order is a contract with the LISP side: last handle as hex, target X, align
             // flag, base bottom Y, and an optional first-page flag.
-            string lastHandleHex = ((object)tvs[0].Value).ToString();
+            string lastHandleHex = tvs[0].Value.ToString();
             double targetMinX = Convert.ToDouble(tvs[1].Value, CultureInfo.InvariantCulture);
             bool alignBottom = Convert.ToInt32(tvs[2].Value) == 1;
             double baseBottomY = Convert.ToDouble(tvs[3].Value, CultureInfo.InvariantCulture);
@@ -785,7 +785,7 @@ namespace TorbeVel.Pdf
             TypedValue[] tvs = args.AsArray();
             if (tvs.Length < 1) return null;
 
-            string path = ((object)tvs[0].Value).ToString();
+            string path = tvs[0].Value.ToString();
             int count = PdfPageInfo.GetPageCount(path);
             return new ResultBuffer(new TypedValue((int)LispDataType.Int16, count));
         }
