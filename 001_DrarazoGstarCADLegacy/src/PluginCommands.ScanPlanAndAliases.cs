@@ -267,7 +267,7 @@ namespace Drarazo.GstarCAD.Legacy
                     string hostInfo = HostPlatform.DescribeHost();
                     // The format indexes are out of argument order. {0} is the version, {2} is the
                     // host description and {1} is the API base URL.
-                    ed.WriteMessage(string.Format("\n[墨鼠CAD] 核心程序版本: {0}, 平台: {2}, API服务: {1}\n", new object[] { "2.0.3", _apiClient.BaseUrl, hostInfo }));
+                    ed.WriteMessage(string.Format("\n[墨鼠CAD] 核心程序版本: {0}, 平台: {2}, API服务: {1}\n", new object[] { ClientVersion, _apiClient.BaseUrl, hostInfo }));
                 }
             }
         }
