@@ -239,15 +239,16 @@ namespace Drarazo.GstarCAD.Legacy
             lock (gate)
             {
                 windowState = "确认";
-                confirmTitle.Text = title ?? "确认开始批量翻译";
-                confirmBody.Text = body ?? string.Empty;
-                confirmHint.Text = hint ?? string.Empty;
                 // Reset before showing the prompt, so that a Set left over from an earlier prompt
                 // or Escape press is not taken as this answer.
                 confirmAnswered.Reset();
             }
             Post(() =>
             {
+                // The labels belong to the window thread, so they take the prompt's text here.
+                confirmTitle.Text = title ?? "确认开始批量翻译";
+                confirmBody.Text = body ?? string.Empty;
+                confirmHint.Text = hint ?? string.Empty;
                 confirmPanel.Visible = true;
                 progressPanel.Visible = false;
                 donePanel.Visible = false;
@@ -301,12 +302,12 @@ namespace Drarazo.GstarCAD.Legacy
                 windowState = "完成";
                 this.reportPath = reportPath ?? string.Empty;
                 outputFolder = folder ?? string.Empty;
-                doneTitle.Text = title ?? "批量翻译完成";
-                doneBody.Text = body ?? string.Empty;
-                doneTitle.ForeColor = ColorInk;
             }
             Post(() =>
             {
+                doneTitle.Text = title ?? "批量翻译完成";
+                doneBody.Text = body ?? string.Empty;
+                doneTitle.ForeColor = ColorInk;
                 confirmPanel.Visible = false;
                 progressPanel.Visible = false;
                 donePanel.Visible = true;
