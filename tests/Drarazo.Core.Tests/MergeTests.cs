@@ -109,6 +109,16 @@ namespace Drarazo.Core.Tests
             }
         }
 
+        // A line with no id gets no node, and no group either, whatever its neighbour.
+        [Fact]
+        public void ALineWithoutAnId_StaysOutOfTheParagraphGroups()
+        {
+            var units = new List<TranslationUnit> { Units.Text(null, "The pump shall be installed", 0, 10), Units.Text("U2", "on a concrete base", 0, 6.5) };
+            var result = Merge(units, new ContractMergeOptions(), out var graph);
+            Assert.Empty(graph.Groups);
+            Assert.Equal(2, result.Count);
+        }
+
         // A row JoinRowWords joined can be a paragraph line like any single text.
         [Fact]
         public void JoinedRow_CanBecomeTheFirstLineOfAParagraph()

@@ -798,8 +798,8 @@ namespace Drarazo.Core.Processing
                         }
 
                         // Every pair inside the cutoff gets an edge and a trace, whatever the
-                        // decision. Only Merge joins units in the union-find, so NeedContext pairs
-                        // stay apart here.
+                        // decision. Only Merge joins units, and only units with an id, in the
+                        // union-find, so NeedContext pairs stay apart here.
                         var evalResult = EvaluatePair(upper, lower, options);
                         var edge = new MergeEdge
                         {
@@ -822,7 +822,8 @@ namespace Drarazo.Core.Processing
 
                         edges.Add(edge);
 
-                        if (evalResult.Decision == ShouldMergeDecision.Merge)
+                        if (evalResult.Decision == ShouldMergeDecision.Merge
+                            && !string.IsNullOrEmpty(upper.UnitId) && !string.IsNullOrEmpty(lower.UnitId))
                         {
                             uf.Union(upper.UnitId, lower.UnitId);
                         }
