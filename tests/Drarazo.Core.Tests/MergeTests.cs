@@ -84,6 +84,7 @@ namespace Drarazo.Core.Tests
         [InlineData("columnLine", false)]  // a vertical table line between the words
         [InlineData("shortCode", false)]   // "A1" is a code, not a word of the sentence
         [InlineData("wideGap", false)]     // more than two text heights apart
+        [InlineData("rotated", true)]      // the same row turned 30° about the origin, boxes on the world axes
         public void WordsOfOneRow_JoinIntoOneUnit(string scenario, bool joined)
         {
             // "Rated" ends at 6.25 (5 chars x 0.5 x 2.5); the next word starts 1.75 later.
@@ -92,6 +93,7 @@ namespace Drarazo.Core.Tests
             var options = new ContractMergeOptions();
             if (scenario == "columnLine") options.RulingLines = new List<RulingLine> { new RulingLine(7, 8, 7, 14) };
             if (scenario == "wideGap") right.Transform.PositionX = right.BoundingBox.MinX = 12;
+            if (scenario == "rotated") { Turn(left, 30); Turn(right, 30); }
 
             var result = ContractMergeGraphBuilder.JoinRowWords(new[] { left, right }, options);
 
@@ -107,6 +109,16 @@ namespace Drarazo.Core.Tests
             {
                 Assert.Equal(new[] { "W1", "W2" }, result.Select(u => u.UnitId).OrderBy(x => x));
             }
+        }
+
+        private static void Turn(TranslationUnit u, double deg)
+        {
+            double c = System.Math.Cos(deg * System.Math.PI / 180), s = System.Math.Sin(deg * System.Math.PI / 180);
+            var b = u.BoundingBox;
+            var xs = new[] { b.MinX * c - b.MinY * s, b.MaxX * c - b.MinY * s, b.MinX * c - b.MaxY * s, b.MaxX * c - b.MaxY * s };
+            var ys = new[] { b.MinX * s + b.MinY * c, b.MaxX * s + b.MinY * c, b.MinX * s + b.MaxY * c, b.MaxX * s + b.MaxY * c };
+            u.Transform = new TransformData { PositionX = u.Transform.PositionX * c - u.Transform.PositionY * s, PositionY = u.Transform.PositionX * s + u.Transform.PositionY * c, RotationDeg = deg };
+            u.BoundingBox = new BoundingBoxData { MinX = xs.Min(), MinY = ys.Min(), MaxX = xs.Max(), MaxY = ys.Max() };
         }
 
         // A line with no id gets no node, and no group either, whatever its neighbour.

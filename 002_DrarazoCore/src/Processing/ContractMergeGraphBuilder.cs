@@ -493,7 +493,13 @@ namespace Drarazo.Core.Processing
                         double aRightEdge;
                         if (prev.BoundingBox != null && prev.BoundingBox.MaxX > prev.BoundingBox.MinX)
                         {
-                            aRightEdge = prev.BoundingBox.MaxX;
+                            // The box lies on the world axes: its corner farthest along the row,
+                            // in the row's frame, is the right edge (MaxX itself for a level row).
+                            var box = prev.BoundingBox;
+                            var rot = prev.Transform.RotationDeg;
+                            aRightEdge = Math.Max(
+                                Math.Max(NormalizeCoords(box.MinX, box.MinY, rot).Item1, NormalizeCoords(box.MaxX, box.MinY, rot).Item1),
+                                Math.Max(NormalizeCoords(box.MinX, box.MaxY, rot).Item1, NormalizeCoords(box.MaxX, box.MaxY, rot).Item1));
                         }
                         else
                         {
