@@ -20,6 +20,7 @@ namespace Drarazo.Core.Tests
         [Theory]
         [InlineData("aligned", "paragraph_aligned_continuation", true)]
         [InlineData("indented", "indented_continuation", true)]
+        [InlineData("turned", "paragraph_aligned_continuation", true)] // both lines turned 30°, boxes on the world axes
         [InlineData("leftShifted", "ambiguous_horizontal_proximity", false)] // NeedContext is not merged locally
         [InlineData("farLeft", "horizontal_alignment_exceeded", false)]
         [InlineData("ruledOff", "ruling_line_between_rows", false)]
@@ -43,6 +44,7 @@ namespace Drarazo.Core.Tests
                 case "tableRow": units.Add(Units.Text("U3", "Quantity total", 50, 10, handle: "A3")); break;
                 case "rotated": lower.Transform.RotationDeg = 5; break;
                 case "tooFar": lower.Transform.PositionY = 1.5; break;
+                case "turned": Turn(upper, 30); Turn(lower, 30); break;
             }
 
             var result = Merge(units, options, out var graph);
@@ -55,6 +57,7 @@ namespace Drarazo.Core.Tests
                 var group = Assert.Single(result, u => u.UnitType == TranslationUnitType.GroupedText);
                 Assert.Equal(upper.SourceText + "\n" + lower.SourceText, group.SourceText);
                 Assert.Equal("A1,A2", group.Metadata["merged_handles"]);
+                Assert.Equal(2.5, group.TextHeight, 6);
                 Assert.Equal(units.Count - 1, result.Count);
             }
             else

@@ -1036,7 +1036,9 @@ namespace Drarazo.Core.Processing
                 var measuredH = 0.0;
                 foreach (var m in groupUnits)
                 {
-                    if (m.BoundingBox != null)
+                    // A box on the world axes is as tall as its line only when the line lies
+                    // within 1° of level; a turned line's box also spans its length.
+                    if (m.BoundingBox != null && Math.Abs(m.Transform?.RotationDeg ?? 0.0) < 1.0)
                     {
                         var d = m.BoundingBox.MaxY - m.BoundingBox.MinY;
                         if (d > measuredH)
@@ -1047,7 +1049,7 @@ namespace Drarazo.Core.Processing
                 }
 
                 // The height is the larger of the tallest nominal height and the tallest single
-                // member box. Members at 2.5 with boxes 2.5 and 2.8 tall give 2.8. When both are
+                // level member box. Members at 2.5 with boxes 2.5 and 2.8 tall give 2.8. When both are
                 // zero, the first member's height stays and no height metadata is written.
                 var effHeight = mergedH > 0.0 ? mergedH : 0.0;
                 if (measuredH > effHeight)
