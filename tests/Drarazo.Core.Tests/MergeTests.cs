@@ -87,7 +87,7 @@ namespace Drarazo.Core.Tests
         [InlineData("columnLine", false)]  // a vertical table line between the words
         [InlineData("shortCode", false)]   // "A1" is a code, not a word of the sentence
         [InlineData("wideGap", false)]     // more than two text heights apart
-        [InlineData("rotated", true)]      // the same row turned 30° about the origin, boxes on the world axes
+        [InlineData("turned", true)]       // the same row turned 30° about the origin, boxes on the world axes
         public void WordsOfOneRow_JoinIntoOneUnit(string scenario, bool joined)
         {
             // "Rated" ends at 6.25 (5 chars x 0.5 x 2.5); the next word starts 1.75 later.
@@ -96,7 +96,7 @@ namespace Drarazo.Core.Tests
             var options = new ContractMergeOptions();
             if (scenario == "columnLine") options.RulingLines = new List<RulingLine> { new RulingLine(7, 8, 7, 14) };
             if (scenario == "wideGap") right.Transform.PositionX = right.BoundingBox.MinX = 12;
-            if (scenario == "rotated") { Turn(left, 30); Turn(right, 30); }
+            if (scenario == "turned") { Turn(left, 30); Turn(right, 30); }
 
             var result = ContractMergeGraphBuilder.JoinRowWords(new[] { left, right }, options);
 

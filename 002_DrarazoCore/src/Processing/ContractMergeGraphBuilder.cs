@@ -1048,8 +1048,8 @@ namespace Drarazo.Core.Processing
                     }
                 }
 
-                // The height is the larger of the tallest nominal height and the tallest single
-                // level member box. Members at 2.5 with boxes 2.5 and 2.8 tall give 2.8. When both are
+                // The height is the larger of the tallest nominal height and the tallest level
+                // member box. Members at 2.5 with boxes 2.5 and 2.8 tall give 2.8. When both are
                 // zero, the first member's height stays and no height metadata is written.
                 var effHeight = mergedH > 0.0 ? mergedH : 0.0;
                 if (measuredH > effHeight)
